@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace galsaRen
+{
+    public partial class App : Application
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace galsaRen.Models
+{
+    public enum Measure
+    {
+        ThreePoints,
+        TwoPoints,
+        Off = 3
+    }
+}

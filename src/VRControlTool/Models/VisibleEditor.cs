@@ -1,0 +1,9 @@
+namespace galsaRen
+{
+    public enum VisibleEditor
+    {
+        Menu,
+        Flag,
+        Image,
+    }
+}
