@@ -5,13 +5,6 @@ using System.Text.Json.Serialization;
 
 namespace galsaRen.Models
 {
-    public enum Measure
-    {
-        Off,
-        Distance,
-        Area,
-    }
-
     public class ClipPlaneInfo
     {
         public float[] Position { get; set; } = new float[3];
