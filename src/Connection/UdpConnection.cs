@@ -12,7 +12,7 @@ namespace galsaRen.Connection
     class UdpConnection
     {
         private const int serverPort = 9199;
-        private static IPEndPoint broadcastEp = new IPEndPoint(IPAddress.Broadcast, serverPort);
+        private static IPEndPoint broadcastEp = new IPEndPoint(IPAddress.Parse(Properties.Settings.Default.BroadcastAddress), serverPort);
         private UdpClient client;
 
         private Thread loopThread;

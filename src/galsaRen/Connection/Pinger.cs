@@ -30,7 +30,7 @@ namespace galsaRen.Connection
 	{
 		private static readonly int PingPort = 9200;
 
-		private static readonly IPEndPoint broadcastEp = new IPEndPoint(IPAddress.Broadcast, PingPort);
+		private static readonly IPEndPoint broadcastEp = new IPEndPoint(IPAddress.Parse(Properties.Settings.Default.BroadcastAddress), PingPort);
 
 		private UdpClient client;
 

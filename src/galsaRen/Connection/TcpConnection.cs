@@ -141,7 +141,7 @@ namespace galsaRen.Connection
 		{
 			using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.IP))
 			{
-				socket.Connect("8.8.8.8", 65530);
+				socket.Connect(Properties.Settings.Default.LocalAddressProbe, 65530);
 				return (socket.LocalEndPoint as IPEndPoint).Address;
 			}
 		}
