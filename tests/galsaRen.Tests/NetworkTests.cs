@@ -96,6 +96,36 @@ namespace galsaRen.Tests
         }
 
         [Fact]
+        public void PingerTakesOnlyTheMasterAnswer()
+        {
+            using var host = new System.Net.Sockets.UdpClient(new IPEndPoint(IPAddress.Loopback, 9200));
+            host.Client.ReceiveTimeout = 5000;
+            var found = new BlockingCollection<PingResponse>();
+            var pinger = new Pinger();
+            pinger.ClientFound += (sender, e) => { pinger.StopPinging(); found.Add(e.Response); };
+            try
+            {
+                foreach (ushort master in new ushort[] { 0, 1 })
+                {
+                    var from = new IPEndPoint(IPAddress.Any, 0);
+                    Assert.Equal("m3dPingPacket", System.Text.Encoding.ASCII.GetString(host.Receive(ref from)));
+                    var answer = new byte[12];
+                    BitConverter.TryWriteBytes(new Span<byte>(answer, 4, 4), 100u + master);
+                    BitConverter.TryWriteBytes(new Span<byte>(answer, 10, 2), master);
+                    host.Send(answer, answer.Length, from);
+                }
+
+                Assert.True(found.TryTake(out PingResponse response, 5000));
+                Assert.Equal(101u, response.IpAddress);
+                Assert.False(found.TryTake(out _, 300));
+            }
+            finally
+            {
+                pinger.CloseConnections();
+            }
+        }
+
+        [Fact]
         public void SentMenuComesBackOnTheNextPollAndIsNoLongerFrozen()
         {
             using var session = new Session();
