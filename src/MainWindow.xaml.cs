@@ -131,8 +131,7 @@ namespace galsaRen
                 ItemData item = Items[0][e.LayerIndex];
                 item.AdditionalItems.Add(new ImageItem(header) { Parent = item });
                 //Manually trigger observablecollection content update
-                var temp = item.Content;
-                item.Content = temp;
+                item.OnPropertyChanged("Content");
             }
         }
 
@@ -211,7 +210,7 @@ namespace galsaRen
         private void ImportData(object sender, RoutedEventArgs e)
         {
             var items = ItemDataUtils.ImportItems();
-            if (items != null)
+            if (items != null && items.Count > 0)
             {
                 Items = items;
                 tcpConnection.SendData(ItemDataUtils.GetMenuChildren(Items));
