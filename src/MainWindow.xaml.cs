@@ -95,17 +95,17 @@ namespace galsaRen
             //Setup events
             tcpConnection.MenuUpdated += (sender, e) =>
             {
-                Dispatcher.Invoke(() => OnMenuUpdated(e.Menu));
+                Dispatcher.InvokeAsync(() => OnMenuUpdated(e.Menu));
             };
 
             tcpConnection.ConnectionUpdated += (sender, e) =>
             {
-                Dispatcher.Invoke(() => OnConnectionUpdated(e));
+                Dispatcher.InvokeAsync(() => OnConnectionUpdated(e));
             };
 
             tcpConnection.ImageReceived += (sender, e) =>
             {
-                Dispatcher.Invoke(() => OnImagesReceived(sender, e));
+                Dispatcher.InvokeAsync(() => OnImagesReceived(sender, e));
             };
 
             pinger.ClientFound += (sender, e) =>

@@ -5,7 +5,10 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Threading;
+using System.Threading.Tasks;
 using galsaRen.Connection;
 using galsaRen.Converters.Network;
 using galsaRen.Models;
@@ -27,7 +30,8 @@ namespace galsaRen.Tests
         public readonly TcpConnection Tcp;
         public readonly ConcurrentDictionary<short, LorvoVelMenu> Menus = new ConcurrentDictionary<short, LorvoVelMenu>();
 
-        static Session()
+        [ModuleInitializer]
+        internal static void UseLoopback()
         {
             Properties.Settings.Default["BroadcastAddress"] = "127.0.0.1";
             Properties.Settings.Default["LocalAddressProbe"] = "127.0.0.1";
@@ -80,6 +84,75 @@ namespace galsaRen.Tests
             Tcp.AbortEverything();
             Pinger?.CloseConnections();
             Host.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// A host on 9199 that answers as each test writes it: answer gets the connection's number, the stream,
+    /// each request's header and chunk, and returns false to drop the connection.
+    /// </summary>
+    sealed class ScriptedHost : IDisposable
+    {
+        readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 9199);
+        readonly Thread thread;
+
+        public ScriptedHost(Func<int, NetworkStream, byte[], byte[], bool> answer)
+        {
+            listener.Start();
+            thread = new Thread(() =>
+            {
+                try
+                {
+                    for (int connection = 0; ; connection++)
+                    {
+                        using TcpClient client = listener.AcceptTcpClient();
+                        NetworkStream stream = client.GetStream();
+                        var header = new byte[16];
+                        try
+                        {
+                            while (true)
+                            {
+                                stream.ReadExactly(header);
+                                var chunk = new byte[BitConverter.ToInt32(header, 8)];
+                                stream.ReadExactly(chunk);
+                                if (!answer(connection, stream, header, chunk))
+                                {
+                                    break;
+                                }
+                            }
+                        }
+                        catch (IOException)
+                        {
+                        }
+                    }
+                }
+                catch (Exception e) when (e is SocketException || e is InvalidOperationException)
+                {
+                }
+            }) { IsBackground = true };
+            thread.Start();
+        }
+
+        public static byte[] Header(int chunkId, int layer, int size, int count) =>
+            new[] { chunkId, layer, size, count }.SelectMany(BitConverter.GetBytes).ToArray();
+
+        /// <summary>The answer to a request for the menu of the layer in its header, as the host gives it.</summary>
+        public static byte[] MenuAnswer(byte[] header) =>
+            Header(0, BitConverter.ToInt32(header, 4), 1304, 1).Concat(LorvoVelMenuParser.ConvertToBytes(new LorvoVelMenu { LayerIndex = BitConverter.ToInt16(header, 4) })).ToArray();
+
+        /// <summary>A TcpConnection polling this host, as MainWindow starts it once the host is found.</summary>
+        public static TcpConnection Connect(ConcurrentDictionary<short, LorvoVelMenu> menus)
+        {
+            var tcp = new TcpConnection { IpAddress = BitConverter.ToUInt32(IPAddress.Loopback.GetAddressBytes()) };
+            tcp.MenuUpdated += (sender, e) => menus[e.Menu.LayerIndex] = e.Menu;
+            tcp.Start();
+            return tcp;
+        }
+
+        public void Dispose()
+        {
+            listener.Stop();
+            thread.Join();
         }
     }
 
@@ -147,6 +220,39 @@ namespace galsaRen.Tests
             Assert.Equal(4f, polled.Scale);
             Assert.Equal("Viewer", polled.ApplicationName);
             Assert.True(polled.Laser);
+        }
+
+        [Fact]
+        public void PollingAndScreenshotsGoOnAfterTheHostDropsInTheMiddleOfAnAnswer()
+        {
+            // The first connection is dropped halfway through a menu, the second halfway through a screenshot
+            using var host = new ScriptedHost((connection, stream, header, chunk) =>
+            {
+                bool screenshots = BitConverter.ToInt32(header, 0) == 1;
+                byte[] answer = screenshots && connection == 1 ? ScriptedHost.Header(1, -1, 1028, 1).Concat(new byte[1028]).ToArray()
+                              : screenshots ? ScriptedHost.Header(1, BitConverter.ToInt32(header, 4), 0, 0) : ScriptedHost.MenuAnswer(header);
+                bool drop = connection == 0 || (connection == 1 && screenshots);
+                stream.Write(answer, 0, drop ? answer.Length / 2 : answer.Length);
+                return !drop;
+            });
+            var menus = new ConcurrentDictionary<short, LorvoVelMenu>();
+            TcpConnection tcp = ScriptedHost.Connect(menus);
+            try
+            {
+                Session.WaitUntil(() => menus.Count > 0);
+                var received = new ConcurrentBag<ImageReceivedEventArgs>();
+                tcp.ImageReceived += (sender, e) => received.Add(e);
+
+                Assert.True(Task.Run(tcp.GetImages).Wait(5000));
+
+                menus.Clear();
+                Session.WaitUntil(() => menus.Count > 0);
+                Assert.All(received, e => Assert.Empty(e.ImageHeaders));
+            }
+            finally
+            {
+                tcp.AbortEverything();
+            }
         }
 
         [Fact]
@@ -218,10 +324,56 @@ namespace galsaRen.Tests
         }
 
         [Fact]
+        public void GetImagesReadsAnImageHeaderSentInPartsAndNothingFromLayersThatDoNotAnswer()
+        {
+            byte[] imageHeader = new byte[28];
+            BitConverter.TryWriteBytes(new Span<byte>(imageHeader, 0, 4), 7);
+            BitConverter.TryWriteBytes(new Span<byte>(imageHeader, 8, 8), new DateTimeOffset(2026, 12, 1, 8, 0, 0, TimeSpan.Zero).ToUnixTimeSeconds());
+            byte[] image = Bitmap(2, 2, 50);
+            using var host = new ScriptedHost((connection, stream, header, chunk) =>
+            {
+                if (BitConverter.ToInt32(header, 0) == 0)
+                {
+                    stream.Write(ScriptedHost.MenuAnswer(header));
+                }
+                else if (BitConverter.ToInt32(header, 4) == -1)
+                {
+                    stream.Write(ScriptedHost.Header(1, -1, 28 + image.Length, 1).Concat(imageHeader.Take(12)).ToArray());
+                    Thread.Sleep(50);
+                    stream.Write(imageHeader.Skip(12).Concat(image).ToArray());
+                }
+                return true;
+            });
+            var menus = new ConcurrentDictionary<short, LorvoVelMenu>();
+            TcpConnection tcp = ScriptedHost.Connect(menus);
+            try
+            {
+                Session.WaitUntil(() => menus.Count > 0);
+                var received = new List<ImageReceivedEventArgs>();
+                tcp.ImageReceived += (sender, e) => received.Add(e);
+
+                tcp.GetImages();
+
+                ImageReceivedEventArgs only = Assert.Single(received);
+                Assert.Equal(-1, only.LayerIndex);
+                ImageHeader saved = Assert.Single(only.ImageHeaders);
+                Assert.Equal(7, saved.Index);
+                Assert.Equal(new DateTime(2026, 12, 1, 8, 0, 0, DateTimeKind.Utc), saved.Timestamp?.ToUniversalTime());
+                Assert.Equal("BM", File.ReadAllText(saved.ImageUri).Substring(0, 2));
+                File.Delete(saved.ImageUri);
+            }
+            finally
+            {
+                tcp.AbortEverything();
+            }
+        }
+
+        [Fact]
         public void UploadedModelIsHeldByTheHost()
         {
             string file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "model.obj");
-            byte[] model = System.Text.Encoding.ASCII.GetBytes("v 0 0 0\nv 1 0 0\nv 0 1 0\nf 1 2 3\n");
+            // Large enough that the poll, still running, would write into the middle of it
+            byte[] model = System.Text.Encoding.ASCII.GetBytes(string.Concat(Enumerable.Repeat("v 0 0 0\nv 1 0 0\nv 0 1 0\nf 1 2 3\n", 600000)));
             File.WriteAllBytes(file, model);
             using var session = new Session();
 
@@ -230,7 +382,7 @@ namespace galsaRen.Tests
             Session.WaitUntil(() => session.Host.Models.Count == 1);
             var held = session.Host.Models.Single();
             Assert.EndsWith("model.obj", held.Key);
-            Assert.Equal(model, held.Value);
+            Assert.True(model.SequenceEqual(held.Value));
         }
 
         [Fact]

@@ -3,7 +3,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 
 namespace galsaRen.Connection
 {
@@ -63,12 +62,13 @@ namespace galsaRen.Connection
 			if (loopThread != null)
 			{
 				shutdownEvent.Set();
+				pauseEvent.Set();
 				loopThread.Join();
 			}
 			client?.Close();
 		}
 
-		private async void RequestLoop()
+		private void RequestLoop()
 		{
 			while (true)
 			{
@@ -78,9 +78,9 @@ namespace galsaRen.Connection
 					break;
 				}
 
-				client.Send(ping, ping.Length, broadcastEp);
 				try
 				{
+					client.Send(ping, ping.Length, broadcastEp);
 					IPEndPoint ep = new IPEndPoint(IPAddress.Broadcast, PingPort);
 					byte[] bytes = client.Receive(ref ep);
 					if (bytes.Length == PingResponse.Size)
@@ -95,7 +95,7 @@ namespace galsaRen.Connection
 				catch (SocketException)
 				{
 				}
-				await Task.Delay(100);
+				Thread.Sleep(100);
 			}
 		}
 

@@ -7,7 +7,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 
 namespace galsaRen.Connection
 {
@@ -78,6 +77,9 @@ namespace galsaRen.Connection
 
 		private TcpClient sender;
 
+		// The poll and the senders share the stream and the header buffers: one of them at a time
+		private readonly object streamLock = new object();
+
 		private volatile TcpListener redirectListener;
 		private volatile TcpClient redirectClient;
 		private Thread listeningThread;
@@ -116,8 +118,16 @@ namespace galsaRen.Connection
 
 		public void StartListening()
 		{
-			redirectListener = new TcpListener(FindIpAddress(), RedirectionPort);
-			redirectListener.Start();
+			try
+			{
+				redirectListener = new TcpListener(FindIpAddress(), RedirectionPort);
+				redirectListener.Start();
+			}
+			catch (SocketException)
+			{
+				// No network, or the port is taken: live data is not forwarded
+				return;
+			}
 
 			while (true)
 			{
@@ -158,12 +168,12 @@ namespace galsaRen.Connection
 			{
 				shutdownEvent.Set();
 				requestThread.Join();
-				sender.Close();
+				sender?.Close();
 			}
 
 			if (listeningThread != null)
 			{
-				redirectListener.Stop();
+				redirectListener?.Stop();
 				listeningShutdownEvent.Set();
 				listeningThread.Join();
 			}
@@ -176,22 +186,32 @@ namespace galsaRen.Connection
 				return;
 			}
 			pauseEvent.Reset();
-
-			Thread.Sleep(200);
-			NetworkStream stream = sender.GetStream();
-			for (int i = -1; i < 5; i++)
+			Monitor.Enter(streamLock);
+			try
 			{
-				ClearStream(stream);
-				BitConverter.TryWriteBytes(new Span<byte>(menuHeaderBytes, 0, 4), 1);
-				BitConverter.TryWriteBytes(new Span<byte>(menuHeaderBytes, 4, 4), i);
-				BitConverter.TryWriteBytes(new Span<byte>(menuHeaderBytes, 8, 4), 0);
-				stream.Write(menuHeaderBytes);
-				ReceiveImages(stream, null, false);
-				Thread.Sleep(100);
-			}
+				Thread.Sleep(200);
+				NetworkStream stream = sender.GetStream();
+				for (int i = -1; i < 5; i++)
+				{
+					ClearStream(stream);
+					BitConverter.TryWriteBytes(new Span<byte>(menuHeaderBytes, 0, 4), 1);
+					BitConverter.TryWriteBytes(new Span<byte>(menuHeaderBytes, 4, 4), i);
+					BitConverter.TryWriteBytes(new Span<byte>(menuHeaderBytes, 8, 4), 0);
+					stream.Write(menuHeaderBytes);
+					ReceiveImages(stream, null, false);
+					Thread.Sleep(100);
+				}
 
-			ClearStream(stream);
-			pauseEvent.Set();
+				ClearStream(stream);
+			}
+			catch (IOException)
+			{
+			}
+			finally
+			{
+				Monitor.Exit(streamLock);
+				pauseEvent.Set();
+			}
 		}
 
 		private void ReceiveImages(NetworkStream stream, TcpHeader header = null, bool ignoreImageCount = true)
@@ -209,6 +229,7 @@ namespace galsaRen.Connection
 				catch (Exception exc)
 				{
 					System.Diagnostics.Trace.WriteLine(exc.Message);
+					return;
 				}
 				header = BytesToHeader(headerBuffer);
 			}
@@ -230,7 +251,14 @@ namespace galsaRen.Connection
 					byte[] imageHeaderBytes = new byte[28];
 					try
 					{
-						stream.Read(imageHeaderBytes, 0, imageHeaderBytes.Length);
+						for (int read = 0, k; read < imageHeaderBytes.Length; read += k)
+						{
+							k = stream.Read(imageHeaderBytes, read, imageHeaderBytes.Length - read);
+							if (k == 0)
+							{
+								throw new EndOfStreamException();
+							}
+						}
 					}
 					catch (IOException)
 					{
@@ -256,6 +284,10 @@ namespace galsaRen.Connection
 					while (toRead > 0)
 					{
 						int k = stream.Read(data, progress, toRead);
+						if (k == 0)
+						{
+							throw new EndOfStreamException();
+						}
 						chunk.AddRange(new ArraySegment<byte>(data, progress, k));
 						progress += k;
 						toRead -= k;
@@ -292,20 +324,31 @@ namespace galsaRen.Connection
 				return;
 			}
 			pauseEvent.Reset();
-			NetworkStream stream = sender.GetStream();
+			Monitor.Enter(streamLock);
+			try
+			{
+				NetworkStream stream = sender.GetStream();
 
-			BitConverter.TryWriteBytes(new Span<byte>(menuHeaderBytes, 0, 4), 0);
-			BitConverter.TryWriteBytes(new Span<byte>(menuHeaderBytes, 8, 4), LorvoVelMenuParser.MenuSize);
+				BitConverter.TryWriteBytes(new Span<byte>(menuHeaderBytes, 0, 4), 0);
+				BitConverter.TryWriteBytes(new Span<byte>(menuHeaderBytes, 8, 4), LorvoVelMenuParser.MenuSize);
 
-			BitConverter.TryWriteBytes(new Span<byte>(menuHeaderBytes, 4, 4), (int)menu.LayerIndex);
-			ClearStream(stream);
-			byte[] menuData = LorvoVelMenuParser.ConvertToBytes(menu);
-			stream.Write(menuHeaderBytes);
-			stream.Write(menuData);
-			ClearStream(stream);
+				BitConverter.TryWriteBytes(new Span<byte>(menuHeaderBytes, 4, 4), (int)menu.LayerIndex);
+				ClearStream(stream);
+				byte[] menuData = LorvoVelMenuParser.ConvertToBytes(menu);
+				stream.Write(menuHeaderBytes);
+				stream.Write(menuData);
+				ClearStream(stream);
 
-			Thread.Sleep(100);
-			pauseEvent.Set();
+				Thread.Sleep(100);
+			}
+			catch (IOException)
+			{
+			}
+			finally
+			{
+				Monitor.Exit(streamLock);
+				pauseEvent.Set();
+			}
 		}
 
 		public void UploadModel(string filename)
@@ -315,6 +358,7 @@ namespace galsaRen.Connection
 				return;
 			}
 
+			lock (streamLock)
 			using (FileStream fs = File.OpenRead(filename))
 			{
 				TcpHeader header = new TcpHeader
@@ -347,34 +391,45 @@ namespace galsaRen.Connection
 				return;
 			}
 			pauseEvent.Reset();
-			NetworkStream stream = sender.GetStream();
-
-			BitConverter.TryWriteBytes(new Span<byte>(menuHeaderBytes, 0, 4), 0);
-			BitConverter.TryWriteBytes(new Span<byte>(menuHeaderBytes, 8, 4), LorvoVelMenuParser.MenuSize);
-
-			foreach (LorvoVelMenu menu in menus)
+			Monitor.Enter(streamLock);
+			try
 			{
-				ClearStream(stream);
-				BitConverter.TryWriteBytes(new Span<byte>(menuHeaderBytes, 4, 4), (int)menu.LayerIndex);
-				menu.Flags = 0x7FFF;
-				byte[] menuData = LorvoVelMenuParser.ConvertToBytes(menu);
-				stream.Write(menuHeaderBytes);
-				stream.Write(menuData);
-				try
+				NetworkStream stream = sender.GetStream();
+
+				BitConverter.TryWriteBytes(new Span<byte>(menuHeaderBytes, 0, 4), 0);
+				BitConverter.TryWriteBytes(new Span<byte>(menuHeaderBytes, 8, 4), LorvoVelMenuParser.MenuSize);
+
+				foreach (LorvoVelMenu menu in menus)
 				{
 					ClearStream(stream);
+					BitConverter.TryWriteBytes(new Span<byte>(menuHeaderBytes, 4, 4), (int)menu.LayerIndex);
+					menu.Flags = 0x7FFF;
+					byte[] menuData = LorvoVelMenuParser.ConvertToBytes(menu);
+					stream.Write(menuHeaderBytes);
+					stream.Write(menuData);
+					try
+					{
+						ClearStream(stream);
+					}
+					catch (IOException)
+					{
+					}
+					menu.IsFrozen = false;
 				}
-				catch (IOException)
-				{
-				}
-				menu.IsFrozen = false;
-			}
 
-			Thread.Sleep(100);
-			pauseEvent.Set();
+				Thread.Sleep(100);
+			}
+			catch (IOException)
+			{
+			}
+			finally
+			{
+				Monitor.Exit(streamLock);
+				pauseEvent.Set();
+			}
 		}
 
-		private async void RequestLoop()
+		private void RequestLoop()
 		{
 			while (true)
 			{
@@ -384,7 +439,7 @@ namespace galsaRen.Connection
 					break;
 				}
 
-				await Task.Delay(100);
+				Thread.Sleep(100);
 
 				try
 				{
@@ -419,56 +474,59 @@ namespace galsaRen.Connection
 
 				for (short i = -1; i < 5; i++)
 				{
-					if (sender.Connected && stream.DataAvailable)
+					lock (streamLock)
 					{
+						if (sender.Connected && stream.DataAvailable)
+						{
+							try
+							{
+								ReceiveImages(stream);
+							}
+							catch (Exception)
+							{
+							}
+						}
+
+						BitConverter.TryWriteBytes(new Span<byte>(menuHeaderBytes, 0, 4), 0);
+						BitConverter.TryWriteBytes(new Span<byte>(menuHeaderBytes, 4, 4), (int)i);
+						BitConverter.TryWriteBytes(new Span<byte>(menuHeaderBytes, 8, 4), LorvoVelMenuParser.MenuSize);
+
+						BitConverter.TryWriteBytes(new Span<byte>(menuBytes, LorvoVelMenuParser.LayerIndex, 2), i);
+
 						try
 						{
-							ReceiveImages(stream);
+							ClearStream(stream);
+							stream.Write(menuHeaderBytes);
+							stream.Write(menuBytes);
+							int menuBytesRead = stream.Read(headerBuffer, 0, HeaderSize);
+							RedirectData(headerBuffer, menuBytesRead);
+							TcpHeader header = BytesToHeader(headerBuffer);
+							if (header.ChunkId == 0)
+							{
+								LorvoVelMenu menu = ReadMenuStream(stream, (int)header.ChunkSize);
+								Disconnected(false, menu.LayerIndex);
+								MenuUpdated?.Invoke(this, new MenuUpdatedArgs(menu));
+							}
+							else if (header.ChunkId == 1)
+							{
+								ReceiveImages(stream, header);
+							}
 						}
-						catch (Exception)
+						catch (IOException)
 						{
+							Disconnected(true, i);
 						}
-					}
-
-					BitConverter.TryWriteBytes(new Span<byte>(menuHeaderBytes, 0, 4), 0);
-					BitConverter.TryWriteBytes(new Span<byte>(menuHeaderBytes, 4, 4), (int)i);
-					BitConverter.TryWriteBytes(new Span<byte>(menuHeaderBytes, 8, 4), LorvoVelMenuParser.MenuSize);
-
-					BitConverter.TryWriteBytes(new Span<byte>(menuBytes, LorvoVelMenuParser.LayerIndex, 2), i);
-
-					try
-					{
-						ClearStream(stream);
-						stream.Write(menuHeaderBytes);
-						stream.Write(menuBytes);
-						int menuBytesRead = stream.Read(headerBuffer, 0, HeaderSize);
-						RedirectData(headerBuffer, menuBytesRead);
-						TcpHeader header = BytesToHeader(headerBuffer);
-						if (header.ChunkId == 0)
+						catch (SocketException)
 						{
-							LorvoVelMenu menu = ReadMenuStream(stream, (int)header.ChunkSize);
-							Disconnected(false, menu.LayerIndex);
-							MenuUpdated?.Invoke(this, new MenuUpdatedArgs(menu));
+							Disconnected(true, i);
 						}
-						else if (header.ChunkId == 1)
+						catch (InvalidOperationException)
 						{
-							ReceiveImages(stream, header);
+							return;
 						}
-					}
-					catch (IOException)
-					{
-						Disconnected(true, i);
-					}
-					catch (SocketException)
-					{
-						Disconnected(true, i);
-					}
-					catch (InvalidOperationException)
-					{
-						return;
-					}
 
 
+					}
 				}
 			}
 		}
@@ -495,7 +553,12 @@ namespace galsaRen.Connection
 			int progress = 0;
 			while (progress < chunkSize)
 			{
-				progress += stream.Read(buffer, progress, chunkSize - progress);
+				int k = stream.Read(buffer, progress, chunkSize - progress);
+				if (k == 0)
+				{
+					throw new EndOfStreamException();
+				}
+				progress += k;
 			}
 			RedirectData(buffer, progress);
 			return LorvoVelMenuParser.ConvertToMenu(buffer);

@@ -46,7 +46,10 @@ namespace galsaRen.Converters
                     {
                         var menuItem = new MenuItem();
                         reader.Read();
-                        menuItem.Menu = (Models.LorvoVelMenu)JsonSerializer.Deserialize(ref reader, typeof(Models.LorvoVelMenu));
+                        if (reader.GetString() == "Menu")
+                        {
+                            menuItem.Menu = (Models.LorvoVelMenu)JsonSerializer.Deserialize(ref reader, typeof(Models.LorvoVelMenu));
+                        }
 
                         itemData = menuItem;
 
@@ -56,7 +59,10 @@ namespace galsaRen.Converters
                     {
                         var markerItem = new MarkerItem();
                         reader.Read();
-                        markerItem.Flag = (Models.Flag)JsonSerializer.Deserialize(ref reader, typeof(Models.Flag));
+                        if (reader.GetString() == "Flag")
+                        {
+                            markerItem.Flag = (Models.Flag)JsonSerializer.Deserialize(ref reader, typeof(Models.Flag));
+                        }
 
                         itemData = markerItem;
 

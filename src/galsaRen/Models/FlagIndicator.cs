@@ -19,6 +19,7 @@ namespace galsaRen
             get => menu;
             set
             {
+                menu = value;
                 OnPropertyChanged("ApplicationName");
                 OnPropertyChanged("Header");
                 OnPropertyChanged("Prefix");
@@ -31,7 +32,6 @@ namespace galsaRen
                     Parent.OnPropertyChanged("Content");
                 }
 
-                menu = value;
                 OnPropertyChanged("Menu");
 
                 if (Flags.Count == menu.FlagContainer.Count && !ShouldUpdateFlags())
