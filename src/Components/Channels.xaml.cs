@@ -297,6 +297,11 @@ namespace galsaRen.Components
                 if (source == target || source.Parent == target || target.IsSterile)
                     return;
 
+                //Nor onto one of their own descendants
+                for (ItemData ancestor = target.Parent; ancestor != null; ancestor = ancestor.Parent)
+                    if (ancestor == source)
+                        return;
+
                 if (source is MarkerItem)
                     return;
 
@@ -332,10 +337,13 @@ namespace galsaRen.Components
             var selectedMenus = SelectedButtons
                                         .Where(btn => btn.DataContext is MenuItem)
                                         .ToList();
+            var importedMenus = new List<MenuItem>();
 
             foreach (var button in selectedMenus)
             {
                 var currentMenu = (MenuItem)button.DataContext;
+                if (currentMenu.Parent == null)
+                    continue;
                 int currentIndex = currentMenu.Parent.Content.IndexOf(currentMenu);
                 var newMenu = items.FindMenuItemByLayerIndex(currentMenu.Menu.LayerIndex);
                 if (newMenu == null)
@@ -343,11 +351,13 @@ namespace galsaRen.Components
                     layersNotFound = true;
                     continue;
                 }
+                newMenu.Parent = currentMenu.Parent;
                 currentMenu.Parent.Content[currentIndex] = newMenu;
+                importedMenus.Add(newMenu);
             }
             ClearSelection();
 
-            var selectedItemData = selectedMenus.Select(btn => (MenuItem)btn.DataContext).ToArray();
+            var selectedItemData = importedMenus.ToArray();
             OnChannelUpdated(selectedItemData);
 
             if (layersNotFound)
@@ -370,7 +380,7 @@ namespace galsaRen.Components
 
         private void GroupChannels(object sender, RoutedEventArgs e)
         {
-            if (SelectedButtons == null || SelectedButtons.Count < 1)
+            if (SelectedButtons == null || SelectedButtons.Count < 1 || SelectedButtons.Any(btn => ((ItemData)btn.DataContext).Parent == null))
                 return;
             ItemData parent = (SelectedButtons[0].DataContext as ItemData).Parent;
             ItemData[] buttonData = SelectedButtons.Select(btn => (ItemData)btn.DataContext).ToArray();

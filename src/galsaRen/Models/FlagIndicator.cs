@@ -47,7 +47,7 @@ namespace galsaRen
                 });
 
                 Flags = new ObservableCollection<MarkerItem>(flags);
-                combinedItems = new ObservableCollection<ItemData>(content.Concat(Flags).Cast<ItemData>());
+                combinedItems = new ObservableCollection<ItemData>(combinedItems.Where(item => item.GetType() != typeof(MarkerItem)).Concat(Flags));
                 OnPropertyChanged("Content");
             }
         }
