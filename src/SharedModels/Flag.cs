@@ -18,12 +18,13 @@ namespace galsaRen.Models
 
         public float BaseScale;
 
+        // A row of the column-major matrix: its elements stand 4 apart
         Vector3 Row3(int row)
         {
             return new Vector3(
                 Matrix[row],
-                Matrix[row + 1],
-                Matrix[row + 2]
+                Matrix[row + 4],
+                Matrix[row + 8]
             );
         }
 
@@ -95,7 +96,8 @@ namespace galsaRen.Models
 
         public void UpdateRotation()
         {
-            var mat = Matrix4x4.CreateFromYawPitchRoll(DegToRad(RotZ), DegToRad(RotY), DegToRad(RotX));
+            // Each angle about its own axis, in the order that CalculateRotation reads them back
+            var mat = Matrix4x4.CreateRotationZ(DegToRad(RotZ)) * Matrix4x4.CreateRotationY(DegToRad(RotY)) * Matrix4x4.CreateRotationX(DegToRad(RotX));
 
             Matrix[0] = mat.M11;
             Matrix[1] = mat.M12;

@@ -16,6 +16,9 @@ namespace galsaRen.Tests
             flag.PosY = -2.5f;
             flag.PosZ = 7f;
             flag.Matrix[15] = 1f;
+            // As MenuItem.AddFlag gives a new flag the menu's direction
+            (flag.RotX, flag.RotY, flag.RotZ) = (10f, 20f, 30f);
+            flag.UpdateRotation();
             var menu = new LorvoVelMenu
             {
                 Position = new[] { 1f, 2f, 3f },
@@ -61,6 +64,7 @@ namespace galsaRen.Tests
             Flag readFlag = read.FlagContainer.Flags[0];
             Assert.Equal(flag.Matrix, readFlag.Matrix);
             Assert.Equal((1.5f, -2.5f, 7f), (readFlag.PosX, readFlag.PosY, readFlag.PosZ));
+            Assert.Equal((10f, 20f, 30f), (MathF.Round(readFlag.RotX, 3), MathF.Round(readFlag.RotY, 3), MathF.Round(readFlag.RotZ, 3)));
             Assert.Equal("Summit", readFlag.Text);
             Assert.Equal(3, readFlag.Model);
             Assert.Equal(flag.Timestamp, readFlag.Timestamp);
