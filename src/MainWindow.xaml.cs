@@ -233,7 +233,7 @@ namespace galsaRen
             var menu = new LorvoVelMenu
             {
                 LayerIndex = Menu.ActiveLayer,
-                Flags = 32768u
+                Flags = (uint)Flags.FlagAverage
             };
             tcpConnection.SendDataSingle(menu);
         }
@@ -243,7 +243,7 @@ namespace galsaRen
             var menu = new LorvoVelMenu
             {
                 LayerIndex = Menu.ActiveLayer,
-                Flags = 65536u
+                Flags = (uint)Flags.FlagHighlight
             };
             tcpConnection.SendDataSingle(menu);
         }

@@ -63,7 +63,7 @@ namespace galsaRen.Connection
 
 		private byte[] menuHeaderBytes = new byte[HeaderSize];
 
-		private byte[] menuBytes = LorvoVelMenuParser.ConvertToBytes(new LorvoVelMenu { Flags = 1, LayerIndex = -1 });
+		private byte[] menuBytes = LorvoVelMenuParser.ConvertToBytes(new LorvoVelMenu { Flags = (uint)Flags.ReadBack, LayerIndex = -1 });
 
 		private bool disconnected = false;
 
@@ -368,7 +368,7 @@ namespace galsaRen.Connection
 					ChunkSize = (uint)fs.Length + 256,
 					ChunkCount = 1
 				};
-				sender.GetStream().Write(HeaderToBytes(header), 0, 16);
+				sender.GetStream().Write(HeaderToBytes(header), 0, HeaderSize);
 
 				string modelName = filename.Substring(filename.LastIndexOf('\\') + 1);
 
@@ -403,7 +403,7 @@ namespace galsaRen.Connection
 				{
 					ClearStream(stream);
 					BitConverter.TryWriteBytes(new Span<byte>(menuHeaderBytes, 4, 4), (int)menu.LayerIndex);
-					menu.Flags = 0x7FFF;
+					menu.Flags = (uint)Flags.Mask;
 					byte[] menuData = LorvoVelMenuParser.ConvertToBytes(menu);
 					stream.Write(menuHeaderBytes);
 					stream.Write(menuData);

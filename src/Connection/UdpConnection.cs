@@ -18,7 +18,7 @@ namespace galsaRen.Connection
         private Thread loopThread;
         private ManualResetEvent shutdownEvent = new ManualResetEvent(false);
         private ManualResetEvent pauseEvent = new ManualResetEvent(true);
-        private byte[] menuReadBytes = new LorvoVelMenu { Flags = 1 }.ConvertToBytes();
+        private byte[] menuReadBytes = new LorvoVelMenu { Flags = (uint)Flags.ReadBack }.ConvertToBytes();
         private bool disconnected;
 
         public LorvoVelMenu Menu { get; set; }
@@ -52,7 +52,7 @@ namespace galsaRen.Connection
             pauseEvent.Reset();
             foreach (var menu in menus)
             {
-                menu.Flags = 32767;
+                menu.Flags = (uint)Flags.Mask;
                 byte[] dataBytes = menu.ConvertToBytes();
                 client.Send(dataBytes, dataBytes.Length, broadcastEp);
                 menu.IsFrozen = false;

@@ -277,8 +277,8 @@ namespace galsaRen.Tests
             LorvoVelMenu compositor = session.NextMenu(-1);
 
             // As MainWindow.FlagAverage and FlagHighlight build them
-            session.Tcp.SendDataSingle(new LorvoVelMenu { LayerIndex = compositor.ActiveLayer, Flags = 32768u });
-            session.Tcp.SendDataSingle(new LorvoVelMenu { LayerIndex = compositor.ActiveLayer, Flags = 65536u });
+            session.Tcp.SendDataSingle(new LorvoVelMenu { LayerIndex = compositor.ActiveLayer, Flags = (uint)Flags.FlagAverage });
+            session.Tcp.SendDataSingle(new LorvoVelMenu { LayerIndex = compositor.ActiveLayer, Flags = (uint)Flags.FlagHighlight });
 
             Session.WaitUntil(() => session.Host.Commands.Length == 2);
             Assert.Equal(new[] { (3, "FlagAverage"), (3, "FlagHighlight") }, session.Host.Commands);

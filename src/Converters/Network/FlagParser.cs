@@ -11,7 +11,7 @@ namespace galsaRen.Converters.Network
 		public static FlagContainer BytesToFlags(byte[] data, int fcOffset)
 		{
 			FlagContainer fc = new FlagContainer();
-			fc.Count = BitConverter.ToInt32(data, fcOffset + (FlagSize * 9));
+			fc.Count = BitConverter.ToInt32(data, fcOffset + (FlagSize * FlagContainer.MaxFlags));
 			for (int index = 0; index < fc.Count; index++)
 			{
 				int offset = FlagSize * index;
@@ -70,7 +70,7 @@ namespace galsaRen.Converters.Network
 				count++;
 			}
 
-			int countOffset = fcOffset + (FlagSize * 9);
+			int countOffset = fcOffset + (FlagSize * FlagContainer.MaxFlags);
 			BitConverter.TryWriteBytes(new Span<byte>(data, countOffset, 4), count);
 		}
 	}

@@ -33,7 +33,7 @@ namespace galsaRen.Converters.Network
 			menu.AppView = BitConverter.ToBoolean(data, 166);
 			menu.FlyMode = BitConverter.ToBoolean(data, 167);
 			menu.FlagContainer = FlagParser.BytesToFlags(data, 168);
-			long timestamp = BitConverter.ToInt64(data, 168 + (FlagParser.FlagSize * 9) + 8);
+			long timestamp = BitConverter.ToInt64(data, 168 + (FlagParser.FlagSize * FlagContainer.MaxFlags) + 8);
 			menu.Timestamp = ParsingUtils.TimeFromStamp(timestamp);
 
 			menu.LayerIndex = BitConverter.ToInt16(data, LayerIndex);
@@ -83,7 +83,7 @@ namespace galsaRen.Converters.Network
 
 			FlagParser.FlagsToBytes(menu.FlagContainer, ref data, 168);
 
-			BitConverter.TryWriteBytes(new Span<byte>(data, 168 + (FlagParser.FlagSize * 9) + 8, 8), ParsingUtils.StampFromTime(menu.Timestamp));
+			BitConverter.TryWriteBytes(new Span<byte>(data, 168 + (FlagParser.FlagSize * FlagContainer.MaxFlags) + 8, 8), ParsingUtils.StampFromTime(menu.Timestamp));
 
 			BitConverter.TryWriteBytes(new Span<byte>(data, LayerIndex, 2), menu.LayerIndex);
 			data[1266] = unchecked((byte)menu.ActiveLayer);
