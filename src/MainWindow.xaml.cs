@@ -85,7 +85,7 @@ namespace galsaRen
             //Setup channels
             for (short i = 0; i < defaultItems[0].Content.Count; i++)
             {
-                ((MenuItem)defaultItems[0].Content[i]).Header = "Channel " + i.ToString();
+                defaultItems[0].Content[i].Header = "Channel " + i.ToString();
                 ((MenuItem)defaultItems[0].Content[i]).Menu.LayerIndex = i;
             }
             //Init components
@@ -166,7 +166,7 @@ namespace galsaRen
         {
             if (e.SelectedItem is MenuItem menuItem)
             {
-                Menu = ((MenuItem)Items[0][((MenuItem)e.SelectedItem).Menu.LayerIndex]).Menu;
+                Menu = ((MenuItem)Items[0][menuItem.Menu.LayerIndex]).Menu;
                 VisibleEditor = VisibleEditor.Menu;
 
             }

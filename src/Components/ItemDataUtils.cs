@@ -31,7 +31,7 @@ namespace galsaRen
             {
                 foreach (ItemData child in item.Content)
                 {
-                    children.AddRange(GetMenuChildren(new ItemData[] { child }));
+                    children.AddRange(GetMenuChildren(child));
                 }
             }
             return children.ToArray();
@@ -107,7 +107,7 @@ namespace galsaRen
                         return childItem;
                     }
 
-                    var returnedChildItem = FindMenuItemByLayerIndex(new ItemData[] { child }, layerIndex);
+                    var returnedChildItem = FindMenuItemByLayerIndex(child, layerIndex);
                     if (returnedChildItem != null)
                     {
                         return returnedChildItem;

@@ -275,7 +275,6 @@ namespace galsaRen.Connection
 					};
 
 					uint chunkSize = header.ChunkSize / header.ChunkCount - 28;
-					List<byte> chunk = new List<byte>((int)chunkSize);
 					byte[] data = new byte[(int)chunkSize];
 
 					int progress = 0;
@@ -288,7 +287,6 @@ namespace galsaRen.Connection
 						{
 							throw new EndOfStreamException();
 						}
-						chunk.AddRange(new ArraySegment<byte>(data, progress, k));
 						progress += k;
 						toRead -= k;
 					}
@@ -296,7 +294,7 @@ namespace galsaRen.Connection
 					if (ignoreImageCount || n >= imageCount)
 					{
 						// Save the image
-						using (Stream fs = new MemoryStream(chunk.ToArray()))
+						using (Stream fs = new MemoryStream(data))
 						{
 							System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(fs);
 							string imageName = LorvoVelMenuParser.ApplicationNames[layer + 1] + "_" + imageHeader.Timestamp?.ToString("yyyy_MM_dd_HH_mm_ss") + ".bmp";
@@ -444,7 +442,7 @@ namespace galsaRen.Connection
 				try
 				{
 					sender = NewSender();
-					sender.Connect(new IPAddress((long)IpAddress.Value), Port);
+					sender.Connect(new IPAddress(IpAddress.Value), Port);
 				}
 				catch (SocketException)
 				{
@@ -576,14 +574,13 @@ namespace galsaRen.Connection
 
 		private TcpHeader BytesToHeader(byte[] bytes)
 		{
-			TcpHeader header = new TcpHeader
+			return new TcpHeader
 			{
 				ChunkId = BitConverter.ToUInt32(bytes, 0),
 				LayerIndex = BitConverter.ToInt32(bytes, 4),
 				ChunkSize = BitConverter.ToUInt32(bytes, 8),
 				ChunkCount = BitConverter.ToUInt32(bytes, 12)
 			};
-			return header;
 		}
 
 		private void ClearStream(NetworkStream stream)

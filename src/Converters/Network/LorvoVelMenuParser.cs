@@ -51,12 +51,7 @@ namespace galsaRen.Converters.Network
 			menu.ClipPlaneInfo.Direction[2] = BitConverter.ToSingle(data, 1288);
 			menu.Flags = BitConverter.ToUInt32(data, 1292);
 
-			byte[] magic = new byte[2];
-			for (int i = 0; i < 2; i++)
-			{
-				magic[i] = data[i + 1296];
-			}
-			menu.Magic = BitConverter.ToInt16(magic);
+			menu.Magic = BitConverter.ToInt16(data, 1296);
 
 			return menu;
 		}
