@@ -489,15 +489,15 @@ namespace galsaRen.Connection
 						BitConverter.TryWriteBytes(new Span<byte>(menuHeaderBytes, 4, 4), (int)i);
 						BitConverter.TryWriteBytes(new Span<byte>(menuHeaderBytes, 8, 4), LorvoVelMenuParser.MenuSize);
 
-						BitConverter.TryWriteBytes(new Span<byte>(menuBytes, LorvoVelMenuParser.LayerIndex, 2), i);
+						BitConverter.TryWriteBytes(new Span<byte>(menuBytes, LorvoVelMenuParser.LayerIndexOffset, 2), i);
 
 						try
 						{
 							ClearStream(stream);
 							stream.Write(menuHeaderBytes);
 							stream.Write(menuBytes);
-							int menuBytesRead = stream.Read(headerBuffer, 0, HeaderSize);
-							RedirectData(headerBuffer, menuBytesRead);
+							int headerBytesRead = stream.Read(headerBuffer, 0, HeaderSize);
+							RedirectData(headerBuffer, headerBytesRead);
 							TcpHeader header = BytesToHeader(headerBuffer);
 							if (header.ChunkId == 0)
 							{

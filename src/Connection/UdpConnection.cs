@@ -78,7 +78,7 @@ namespace galsaRen.Connection
         {
             for (short layerNumber = -1; layerNumber < 5; layerNumber++)
             {
-                BitConverter.TryWriteBytes(new Span<byte>(menuReadBytes, LorvoVelMenuParser.LayerIndex, sizeof(short)), layerNumber);
+                BitConverter.TryWriteBytes(new Span<byte>(menuReadBytes, LorvoVelMenuParser.LayerIndexOffset, sizeof(short)), layerNumber);
                 client.Send(menuReadBytes, menuReadBytes.Length, broadcastEp);
 
                 try

@@ -284,14 +284,14 @@ namespace galsaRen
         {
             get
             {
-                if (Parent is MenuItem clipPlane)
+                if (Parent is MenuItem mi)
                 {
-                    if (clipPlane.Menu.LayerIndex == -1)
+                    if (mi.Menu.LayerIndex == -1)
                     {
                         return false;
                     }
 
-                    return clipPlane.Menu.ClipPlane;
+                    return mi.Menu.ClipPlane;
                 }
                 return false;
             }

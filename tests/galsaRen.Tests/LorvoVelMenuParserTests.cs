@@ -91,7 +91,7 @@ namespace galsaRen.Tests
             byte[] bytes = LorvoVelMenuParser.ConvertToBytes(new LorvoVelMenu { Flags = (uint)Flags.ReadBack, LayerIndex = -1 });
 
             // The poll loop overwrites the layer index in place before each request
-            BitConverter.TryWriteBytes(new Span<byte>(bytes, LorvoVelMenuParser.LayerIndex, 2), (short)4);
+            BitConverter.TryWriteBytes(new Span<byte>(bytes, LorvoVelMenuParser.LayerIndexOffset, 2), (short)4);
 
             Assert.Equal(4, BitConverter.ToInt16(bytes, 1264));
             Assert.Equal(LorvoVelMenu.MagicBabes, BitConverter.ToInt16(bytes, 1296));

@@ -7,7 +7,7 @@ namespace galsaRen.Converters.Network
 	static class LorvoVelMenuParser
 	{
 		public static readonly uint MenuSize = 1304;
-		public static readonly int LayerIndex = 1264;
+		public static readonly int LayerIndexOffset = 1264;
 		public static string[] ApplicationNames = { "Compositor", "", "", "", "", "" };
 
 		public static LorvoVelMenu ConvertToMenu(byte[] data)
@@ -36,7 +36,7 @@ namespace galsaRen.Converters.Network
 			long timestamp = BitConverter.ToInt64(data, 168 + (FlagParser.FlagSize * FlagContainer.MaxFlags) + 8);
 			menu.Timestamp = ParsingUtils.TimeFromStamp(timestamp);
 
-			menu.LayerIndex = BitConverter.ToInt16(data, LayerIndex);
+			menu.LayerIndex = BitConverter.ToInt16(data, LayerIndexOffset);
 			if (menu.LayerIndex >= 0)
 			{
 				ApplicationNames[menu.LayerIndex + 1] = menu.ApplicationName;
@@ -80,7 +80,7 @@ namespace galsaRen.Converters.Network
 
 			BitConverter.TryWriteBytes(new Span<byte>(data, 168 + (FlagParser.FlagSize * FlagContainer.MaxFlags) + 8, 8), ParsingUtils.StampFromTime(menu.Timestamp));
 
-			BitConverter.TryWriteBytes(new Span<byte>(data, LayerIndex, 2), menu.LayerIndex);
+			BitConverter.TryWriteBytes(new Span<byte>(data, LayerIndexOffset, 2), menu.LayerIndex);
 			data[1266] = unchecked((byte)menu.ActiveLayer);
 			BitConverter.TryWriteBytes(new Span<byte>(data, 1267, 1), menu.LayerVisible);
 			BitConverter.TryWriteBytes(new Span<byte>(data, 1292, 4), menu.Flags);
