@@ -73,10 +73,10 @@ namespace galsaRen
 
         public override bool Useable => false;
 
-        public override string? Postfix => Menu.ApplicationName;
-        public override string? Prefix => Menu.Timestamp.ToString("yyyy-MM-dd HH:mm:ss");
+        public override string Postfix => Menu.ApplicationName;
+        public override string Prefix => Menu.Timestamp.ToString("yyyy-MM-dd HH:mm:ss");
 
-        public override ObservableCollection<ItemData>? Content
+        public override ObservableCollection<ItemData> Content
         {
             get => combinedItems;
             set
@@ -162,8 +162,8 @@ namespace galsaRen
     {
         public Models.Flag Flag { get; set; } = new Models.Flag();
 
-        public override string? Prefix => Flag?.Timestamp.ToString("yyyy-MM-dd HH:mm:ss");
-        public override string? Postfix => Flag?.Text;
+        public override string Prefix => Flag?.Timestamp.ToString("yyyy-MM-dd HH:mm:ss");
+        public override string Postfix => Flag?.Text;
 
         public override bool IsSterile => true;
 
@@ -325,7 +325,7 @@ namespace galsaRen
         public galsaRen.Connection.ImageHeader ImageMetadata { get; set; }
 
         Components.ImageItemTemplate imageTemplate = new Components.ImageItemTemplate();
-        public override System.Windows.Controls.UserControl? TemplateControl => imageTemplate;
+        public override System.Windows.Controls.UserControl TemplateControl => imageTemplate;
 
         public ImageItem(galsaRen.Connection.ImageHeader metadata)
         {
